@@ -65,7 +65,7 @@ namespace Zentelix.FFT.Tests
 		 Assert.Equal(new[] { 1.0f, 2.0f - 0.9f, -1.0f - 1.8f, 0.5f + 0.9f }, y);
 	  }
 
-	  // One period at f0 = 100 Hz, fs = 10 kHz is 100 samples: 40 rising, 16 falling, 44 zero.
+	  // One period of `samples` samples: 40 % rising to amp, 16 % falling, 44 % zero, then the next pulse.
 	  static void AssertOnePeriod(float[] p, int samples, float amp)
 	  {
 		 int open = samples * 40 / 100, close = samples * 16 / 100;
